@@ -63,6 +63,7 @@ namespace RaldaNex
             // Subclasses such as BusinessLayerAdmin add their own prefix before calling this, so
             // it ends up after these.
             aKey = Convert.ToString('y') + IxveliaRetailDAL_Local.IsFresh + IxveliaRetailDAL_Remote.IsUnique + aKey;
+            IxveliaRetailDAL_Local.ConnectionString = connectionString;
             Init_Business();
             // The business layer is marked initialized even when the remote side is skipped. Login
             // and TerminalActivate then throw, because IxveliaRetailDAL_Remote.IsInit stays
