@@ -42,6 +42,7 @@ export RALDANEX_DB="Host=127.0.0.1;Port=$db_port;Username=postgres;Database=post
 export RALDANEX_SERVER="http://127.0.0.1:$server_port"
 # Mono's registry and the serial numbers' salt file go to a throwaway home; the packages stay.
 export NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}" DOTNET_CLI_HOME="$HOME" HOME="$tmp/home"
+mkdir "$HOME"
 if [ $# -eq 0 ]; then
     set -- dotnet test "$root/tests"
 fi
