@@ -13,21 +13,21 @@ namespace RaldaNex
 
         static string RunMciQuery(string TableName, string MethodName)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from " + TableName);
-
-            ManagementObjectCollection collection = searcher.Get();
-
-            foreach (ManagementObject obj in collection)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from " + TableName))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                try
+                foreach (ManagementObject obj in collection)
                 {
-                    // Only the first object is read. A missing property makes ToString throw, and
-                    // that is wrapped here.
-                    return obj[MethodName].ToString();
-                }
-                catch (Exception ex)
-                {
-                    throw new ApplicationException("ClientSerial: RunMciQuery error:", ex);
+                    try
+                    {
+                        // Only the first object is read. A missing property makes ToString throw, and
+                        // that is wrapped here.
+                        return obj[MethodName].ToString();
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new ApplicationException("ClientSerial: RunMciQuery error:", ex);
+                    }
                 }
             }
 
@@ -35,19 +35,19 @@ namespace RaldaNex
         }
         static string RunMciQuery_MACAddress_Active()
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'");
-
-            ManagementObjectCollection collection = searcher.Get();
-
-            foreach (ManagementObject obj in collection)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'"))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                try
+                foreach (ManagementObject obj in collection)
                 {
-                    return obj["MACAddress"].ToString();
-                }
-                catch (Exception ex)
-                {
-                    throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                    try
+                    {
+                        return obj["MACAddress"].ToString();
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                    }
                 }
             }
 
@@ -58,24 +58,24 @@ namespace RaldaNex
 
         static string RunMciQuery_MACAddress_Ethernet()
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration");
-
-            ManagementObjectCollection collection = searcher.Get();
-
-            foreach (ManagementObject obj in collection)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration"))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                try
+                foreach (ManagementObject obj in collection)
                 {
-                    // A substring match on Description is used, and the first matching adapter
-                    // wins. An adapter without a Description throws instead of being skipped.
-                    if (obj["Description"].ToString().Contains("Ethernet"))
+                    try
                     {
-                        return obj["MACAddress"].ToString();
+                        // A substring match on Description is used, and the first matching adapter
+                        // wins. An adapter without a Description throws instead of being skipped.
+                        if (obj["Description"].ToString().Contains("Ethernet"))
+                        {
+                            return obj["MACAddress"].ToString();
+                        }
                     }
-                }
-                catch (Exception ex)
-                {
-                    throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                    catch (Exception ex)
+                    {
+                        throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                    }
                 }
             }
 
@@ -86,22 +86,22 @@ namespace RaldaNex
 
         static string RunMciQuery_MACAddress_Wireless()
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration");
-
-            ManagementObjectCollection collection = searcher.Get();
-
-            foreach (ManagementObject obj in collection)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration"))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                try
+                foreach (ManagementObject obj in collection)
                 {
-                    if (obj["Description"].ToString().Contains("Wireless"))
+                    try
                     {
-                        return obj["MACAddress"].ToString();
+                        if (obj["Description"].ToString().Contains("Wireless"))
+                        {
+                            return obj["MACAddress"].ToString();
+                        }
                     }
-                }
-                catch (Exception ex)
-                {
-                    throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                    catch (Exception ex)
+                    {
+                        throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                    }
                 }
             }
 
@@ -486,27 +486,31 @@ namespace RaldaNex
 
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-                // This caps each WMI query at 30 seconds, so an unresponsive WMI service cannot
-                // stall the serial thread indefinitely.
-                searcher.Options.Timeout = TimeSpan.FromSeconds(30);
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                {
+                    // This caps each WMI query at 30 seconds, so an unresponsive WMI service cannot
+                    // stall the serial thread indefinitely.
+                    searcher.Options.Timeout = TimeSpan.FromSeconds(30);
 
-                ManagementObjectCollection collection = searcher.Get();
-                // Count enumerates the results. The copy below then takes the first object only.
-                if (collection == null || collection.Count == 0) return false;
+                    using (ManagementObjectCollection collection = searcher.Get())
+                    {
+                        // Count enumerates the results. The copy below then takes the first object only.
+                        if (collection == null || collection.Count == 0) return false;
 
-                var items = new ManagementBaseObject[collection.Count];
-                collection.CopyTo(items, 0);
+                        var items = new ManagementBaseObject[collection.Count];
+                        collection.CopyTo(items, 0);
 
-                object value = items[0][propertyName];
-                if (value == null) return false;
+                        object value = items[0][propertyName];
+                        if (value == null) return false;
 
-                result = value.ToString();
-                if (result == null) return false;
+                        result = value.ToString();
+                        if (result == null) return false;
 
-                // The value is trimmed so that padding from WMI does not change the hash.
-                result = result.Trim();
-                return true;
+                        // The value is trimmed so that padding from WMI does not change the hash.
+                        result = result.Trim();
+                        return true;
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -541,6 +545,8 @@ namespace RaldaNex
                     }
                     else
                     {
+                        // The file was written read-only, which would make the delete fail.
+                        File.SetAttributes(filePath, FileAttributes.Normal);
                         File.Delete(filePath);
                     }
                 }
@@ -749,18 +755,20 @@ namespace RaldaNex
                         m => ((char)byte.Parse(m.Value, System.Globalization.NumberStyles.HexNumber)).ToString()
                         );
 
-                    Microsoft.Win32.RegistryKey key2 = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(key);
-                    // A bare throw rethrows the exception caught above, so callers see the
-                    // original failure.
-                    if (key2 == null) throw;
+                    using (Microsoft.Win32.RegistryKey key2 = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(key))
+                    {
+                        // A bare throw rethrows the exception caught above, so callers see the
+                        // original failure.
+                        if (key2 == null) throw;
 
-                    string value = key2.GetValue("", "") as string;
-                    if (String.IsNullOrEmpty(value)) throw;
+                        string value = key2.GetValue("", "") as string;
+                        if (String.IsNullOrEmpty(value)) throw;
 
-                    Guid guid = new Guid(value);
-                    // The result has the form MACHINE-GUID, with the GUID in uppercase hyphenated
-                    // form.
-                    return Environment.MachineName + "-" + guid.ToString("D").ToUpper();
+                        Guid guid = new Guid(value);
+                        // The result has the form MACHINE-GUID, with the GUID in uppercase hyphenated
+                        // form.
+                        return Environment.MachineName + "-" + guid.ToString("D").ToUpper();
+                    }
                 }
 
                 if (IxveliaRetail_Common.IxveliaRetailSettings.IsIxveliaRetail)
