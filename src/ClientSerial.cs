@@ -11,7 +11,7 @@ namespace RaldaNex
     internal static class ClientSerial
     {
 
-        static string RunMciQuery(string TableName, string MethodName)
+        static string RunWmiQuery(string TableName, string MethodName)
         {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from " + TableName))
             using (ManagementObjectCollection collection = searcher.Get())
@@ -26,14 +26,14 @@ namespace RaldaNex
                     }
                     catch (Exception ex)
                     {
-                        throw new ApplicationException("ClientSerial: RunMciQuery error:", ex);
+                        throw new ApplicationException("ClientSerial: RunWmiQuery error:", ex);
                     }
                 }
             }
 
             return "";
         }
-        static string RunMciQuery_MACAddress_Active()
+        static string RunWmiQuery_MACAddress_Active()
         {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'"))
             using (ManagementObjectCollection collection = searcher.Get())
@@ -46,7 +46,7 @@ namespace RaldaNex
                     }
                     catch (Exception ex)
                     {
-                        throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                        throw new ApplicationException("ClientSerial: RunWmiQuery_MACAddress error:", ex);
                     }
                 }
             }
@@ -56,7 +56,7 @@ namespace RaldaNex
 
 
 
-        static string RunMciQuery_MACAddress_Ethernet()
+        static string RunWmiQuery_MACAddress_Ethernet()
         {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration"))
             using (ManagementObjectCollection collection = searcher.Get())
@@ -74,7 +74,7 @@ namespace RaldaNex
                     }
                     catch (Exception ex)
                     {
-                        throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                        throw new ApplicationException("ClientSerial: RunWmiQuery_MACAddress error:", ex);
                     }
                 }
             }
@@ -84,7 +84,7 @@ namespace RaldaNex
 
 
 
-        static string RunMciQuery_MACAddress_Wireless()
+        static string RunWmiQuery_MACAddress_Wireless()
         {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration"))
             using (ManagementObjectCollection collection = searcher.Get())
@@ -100,7 +100,7 @@ namespace RaldaNex
                     }
                     catch (Exception ex)
                     {
-                        throw new ApplicationException("ClientSerial: RunMciQuery_MACAddress error:", ex);
+                        throw new ApplicationException("ClientSerial: RunWmiQuery_MACAddress error:", ex);
                     }
                 }
             }
@@ -116,13 +116,13 @@ namespace RaldaNex
             String MacAddress = string.Empty;
             try
             {
-                MacAddress = RunMciQuery_MACAddress_Active();
+                MacAddress = RunWmiQuery_MACAddress_Active();
                 if (string.IsNullOrEmpty(MacAddress))
                 {
-                    MacAddress = RunMciQuery_MACAddress_Ethernet();
+                    MacAddress = RunWmiQuery_MACAddress_Ethernet();
                     if (string.IsNullOrEmpty(MacAddress))
                     {
-                        MacAddress = RunMciQuery_MACAddress_Wireless();
+                        MacAddress = RunWmiQuery_MACAddress_Wireless();
                     }
                 }
 
@@ -133,8 +133,8 @@ namespace RaldaNex
                 // The format is OS serial, then disk signature, then MAC with colons removed,
                 // joined by '-'. Each WMI value comes from the first returned object.
                 ClientUniqueId
-                    = RunMciQuery("Win32_OperatingSystem", "SerialNumber") + "-"
-                    + RunMciQuery("Win32_DiskDrive", "Signature") + "-"
+                    = RunWmiQuery("Win32_OperatingSystem", "SerialNumber") + "-"
+                    + RunWmiQuery("Win32_DiskDrive", "Signature") + "-"
                     + MacAddress.Replace(":", string.Empty);
             }
             catch (Exception ex)
@@ -170,7 +170,7 @@ namespace RaldaNex
             return false;
         }
 
-        static void RunDummyFailedMciQuery(out string result, out Exception exception)
+        static void RunDummyFailedWmiQuery(out string result, out Exception exception)
         {
             result = null; exception = new Exception("WMI unavailable");
         }
@@ -340,8 +340,8 @@ namespace RaldaNex
             sw = System.Diagnostics.Stopwatch.StartNew();
             String osSerialNumber;
             Exception osSerialNumberException;
-            if (!isWmiUnavalableKnown) TryRunMciQuery("SELECT SerialNumber FROM Win32_OperatingSystem", "SerialNumber", out osSerialNumber, out osSerialNumberException);
-            else RunDummyFailedMciQuery(out osSerialNumber, out osSerialNumberException);
+            if (!isWmiUnavalableKnown) TryRunWmiQuery("SELECT SerialNumber FROM Win32_OperatingSystem", "SerialNumber", out osSerialNumber, out osSerialNumberException);
+            else RunDummyFailedWmiQuery(out osSerialNumber, out osSerialNumberException);
             parts.Add(new Part(PartType.OsSerialNumber, osSerialNumber, osSerialNumberException, sw.Elapsed));
 
             String biosSerialNumber;
@@ -351,7 +351,7 @@ namespace RaldaNex
             if (osSerialNumberException == null)
             {
                 sw = System.Diagnostics.Stopwatch.StartNew();
-                TryRunMciQuery("SELECT SerialNumber FROM Win32_Bios", "SerialNumber", out biosSerialNumber, out biosSerialNumberException);
+                TryRunWmiQuery("SELECT SerialNumber FROM Win32_Bios", "SerialNumber", out biosSerialNumber, out biosSerialNumberException);
                 parts.Add(new Part(PartType.BiosSerialNumber, biosSerialNumber, biosSerialNumberException, sw.Elapsed));
             }
             else
@@ -361,7 +361,7 @@ namespace RaldaNex
 
             String oldClientId;
             TimeSpan oldClientIdDuration;
-            Exception oldClientIdException;                  // can be the exception thrown by TryRunMciQuery query !
+            Exception oldClientIdException;                  // can be the exception thrown by TryRunWmiQuery query !
             // The OS query exception is passed on so that the legacy id goes straight to its
             // fallback path instead of calling WMI again.
             TryGetOldClientId(osSerialNumberException, out oldClientId, out oldClientIdDuration, out oldClientIdException);
@@ -479,7 +479,7 @@ namespace RaldaNex
             return File.GetCreationTime(path);
         }
 
-        static bool TryRunMciQuery(String query, String propertyName, out String result, out Exception exception)
+        static bool TryRunWmiQuery(String query, String propertyName, out String result, out Exception exception)
         {
             result = null;
             exception = null;
