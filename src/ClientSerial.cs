@@ -11,7 +11,7 @@ namespace RaldaNex
     internal static class ClientSerial
     {
 
-        static string RunWmiQuery(string TableName, string MethodName)
+        static string RunWmiQuery(string TableName, string PropertyName)
         {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from " + TableName))
             using (ManagementObjectCollection collection = searcher.Get())
@@ -22,7 +22,7 @@ namespace RaldaNex
                     {
                         // Only the first object is read. A missing property makes ToString throw, and
                         // that is wrapped here.
-                        return obj[MethodName].ToString();
+                        return obj[PropertyName].ToString();
                     }
                     catch (Exception ex)
                     {
