@@ -335,12 +335,12 @@ namespace RaldaNex
             // When the machine name, SID and volume serial match a listed triple, the WMI query is
             // skipped and recorded as failed. For those machines the non-WMI branch is always
             // taken.
-            Boolean isWmiUnavalableKnown = IsWmiUnavailableKnown(machineName, userSID, volumeSerialNumber);
+            Boolean isWmiUnavailableKnown = IsWmiUnavailableKnown(machineName, userSID, volumeSerialNumber);
 
             sw = System.Diagnostics.Stopwatch.StartNew();
             String osSerialNumber;
             Exception osSerialNumberException;
-            if (!isWmiUnavalableKnown) TryRunWmiQuery("SELECT SerialNumber FROM Win32_OperatingSystem", "SerialNumber", out osSerialNumber, out osSerialNumberException);
+            if (!isWmiUnavailableKnown) TryRunWmiQuery("SELECT SerialNumber FROM Win32_OperatingSystem", "SerialNumber", out osSerialNumber, out osSerialNumberException);
             else RunDummyFailedWmiQuery(out osSerialNumber, out osSerialNumberException);
             parts.Add(new Part(PartType.OsSerialNumber, osSerialNumber, osSerialNumberException, sw.Elapsed));
 
