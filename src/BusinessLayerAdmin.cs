@@ -9,12 +9,12 @@ namespace RaldaNex
 {
     public class BusinessLayerAdmin : BusinessLayerBase
     {
-        public override void Init(String connectionString, bool localOnly, String aKey)
+        public override void Init(String connectionString, bool pDoRemoteInit, String aKey)
         {
             // The admin prefix goes in front of the caller's key before the base class adds its
             // own prefixes.
             aKey = IsCyclon()+aKey;
-            base.Init(connectionString, localOnly, aKey);
+            base.Init(connectionString, pDoRemoteInit, aKey);
         }
     }
 }
