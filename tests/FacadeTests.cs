@@ -25,7 +25,7 @@ namespace RaldaNex.Tests
         }
 
         /// <summary>
-        /// A loopback URL on which nothing listens.
+        /// A loopback port on which nothing listens.
         /// </summary>
         protected static int ClosedPort()
         {
